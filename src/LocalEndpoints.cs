@@ -1,0 +1,74 @@
+using System.Linq;
+using System.Net.NetworkInformation;
+using TalviVex.Helpers;
+using TalviVex.Models;
+using TalviVex.Models.Misc;
+using TalviVex.Models.Programs;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace TalviVex
+{
+    public static class LocalEndpoints
+    {
+        #pragma warning disable EXTEXP0018
+        public static void MapLocalEndpoints(this WebApplication app)
+        {
+            app.MapGet("/api/ping", () =>
+            {
+                try
+                {
+                    var ping = new Ping();
+                    var reply = ping.Send("api.testservice.example", 500);
+                    return new ApiResponseBase { Success = reply.Status == IPStatus.Success };
+                }
+                catch
+                {
+                    return new ApiResponseBase { Success = false };
+                }
+            });
+
+            app.MapGet("/api/ws/GetConnectionType", () =>
+            {
+                const int webSocketConnectionType = 1;
+                return new WebSocketConnectionTypeResponse { ConnectionType = webSocketConnectionType, Success = true };
+            });
+
+            app.MapGet("/api/IPApi", () =>
+            {
+                return new IPApi { timezone = TimeZoneInfo.Local.StandardName };
+            });
+
+            // DESCARGA DE ARCHIVO DESDE PERSISTENCE
+            app.MapGet("/files/QUATEZO/{**path}", (string path, HttpRequest httpRequest, Config config, IRestHelper restHelper, CancellationToken cancellationToken) =>
+            {
+                return restHelper.Download($"{config.DownloadServer}/files/QUATEZO/{path}{httpRequest.QueryString}", path, cancellationToken);
+            });
+
+            // DESCARGA DEL REPOSITORIO DE QUATEZO
+            app.MapGet("/bucket/{**path}", static (HttpContext context, Config config, IRestHelper restHelper, CancellationToken cancellationToken) =>
+            {
+                var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? Microsoft.AspNetCore.Http.Extensions.UriHelper.GetEncodedPathAndQuery(context.Request);
+
+                var proxiedPath = rawTarget["/bucket".Length..];
+                var pathSegments = Uri.UnescapeDataString(rawTarget.Split('?')[0]).Split('/', '\\');
+                return restHelper.Download($"{config.FileStorageUrl}{proxiedPath}", pathSegments.Last(), cancellationToken);
+            });
+
+            // ESTABLECE RFID PARA PROGRAMA
+            app.MapPost("/api/ProgramGroups/SetRFID", async (Guid programId, string rfid, string userId, IRestHelper restHelper, CancellationToken cancellationToken) =>
+            {
+                var response = await restHelper.Post("/api/ProgramGroups/SetRFID", new ProgramRFID { ProgramId = programId, RFID = rfid, UserId = userId }, cancellationToken);
+                return response;
+            });
+
+            // ESTABLECE BARCODE PARA PROGRAMA
+            app.MapPost("/api/ProgramGroups/SetBarcode", async (Guid programId, string barcode, string userId, IRestHelper restHelper, CancellationToken cancellationToken) =>
+            {
+                var response = await restHelper.Post("/api/ProgramGroups/SetBarcode", new ProgramBarcode { Barcode = barcode, UserId = userId, ProgramId = programId }, cancellationToken);
+                return response;
+            });
+        }
+        #pragma warning restore EXTEXP0018
+    }
+}
