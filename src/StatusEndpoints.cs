@@ -25,7 +25,7 @@ public static class StatusEndpoints
         {
             // Started on the thread pool because the ping is a blocking call, so it overlaps the
             // server and firewall checks rather than holding up the request thread.
-            var internetTask  = Task.Run(CheckInternet, cancellationToken);
+            var internetTask  = Task.Run(() => CheckInternet(config.InternetCheckHost), cancellationToken);
             var serverTask    = CheckServerAsync(config.ServerUrl, cancellationToken);
 
             // The dashboard must load regardless, so this check runs on its own and is
@@ -152,13 +152,13 @@ public static class StatusEndpoints
         });
     }
 
-    private static CheckResult CheckInternet()
+    private static CheckResult CheckInternet(string host)
     {
         try
         {
             // The ping has a 2000 ms timeout. A timeout returns a non-Success status rather than
             // throwing, so the status name becomes the detail text.
-            var ping = new Ping().Send("8.8.8.8", 2000);
+            var ping = new Ping().Send(host, 2000);
             return new CheckResult(ping.Status == IPStatus.Success, ping.Status.ToString());
         }
         catch (Exception ex)

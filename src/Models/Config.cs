@@ -3,15 +3,20 @@ namespace TalviVex.Models
     public class Config
     {
         /// <summary>
-        /// The URLs are fixed in code and are not read from any settings file.
+        /// Read from the app's configuration, section Config (for example Config__ServerUrl);
+        /// these values are the defaults.
         /// </summary>
-        public string ServerUrl => "https://api.cloud-service.example";
-        public string DownloadServer => "https://cloud-service.example";
-        public string FileStorageUrl => "https://file-storage.example";
+        public string ServerUrl { get; set; } = "https://api.cloud-service.example";
+        public string DownloadServer { get; set; } = "https://cloud-service.example";
+        public string FileStorageUrl { get; set; } = "https://file-storage.example";
         /// <summary>
-        /// With DownloadServer fixed, this always resolves to the same manifest path.
+        /// Follows DownloadServer, so pointing that elsewhere moves the manifest with it.
         /// </summary>
         public string UpdateManifestUrl => DownloadServer + "/files/CleanRead/connect/manifest.json";
+        /// <summary>
+        /// The host /status pings to tell whether this machine reaches the internet.
+        /// </summary>
+        public string InternetCheckHost { get; set; } = "8.8.8.8";
         private string anonymousFile = "https://assets.example/images/no-image.png";
     }
 }
