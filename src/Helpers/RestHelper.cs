@@ -5,7 +5,7 @@ namespace TalviVex.Helpers;
 /// <summary>Forwards local calls to the cloud server.</summary>
 public interface IRestHelper
 {
-    /// <summary>Fetches url and hands its body to the caller as the file fileName.</summary>
+    /// <summary>Fetches url and hands its body to the caller as the file fileName (its last segment).</summary>
     Task<IResult> Download(string url, string fileName, CancellationToken cancellationToken);
 
     /// <summary>Posts body as JSON to Config.ServerUrl + path and returns the server's answer.</summary>
@@ -34,7 +34,7 @@ public class RestHelper : IRestHelper
         }
 
         var contentType = response.Content.Headers.ContentType?.ToString() ?? "application/octet-stream";
-        return Results.Stream(await response.Content.ReadAsStreamAsync(cancellationToken), contentType, fileName);
+        return Results.Stream(await response.Content.ReadAsStreamAsync(cancellationToken), contentType, Path.GetFileName(fileName));
     }
 
     public async Task<ApiResponseBase> Post<T>(string path, T body, CancellationToken cancellationToken)
