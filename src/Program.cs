@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Hosting.WindowsServices;
+using Serilog.Extensions.Logging;
 using TalviVex;
 using TalviVex.Helpers;
 using TalviVex.Models;
@@ -19,9 +20,12 @@ var settings = new LocalSettings();
 var memoryLog = new MemoryLog();
 
 // Debug messages pass only while the status page's switch is on; it is read on every message.
+Func<LogLevel, bool> debugSwitch = level => level >= LogLevel.Information || settings.LoggingEnabled;
 builder.Logging.SetMinimumLevel(LogLevel.Debug);
-builder.Logging.AddFilter(level => level >= LogLevel.Information || settings.LoggingEnabled);
+builder.Logging.AddFilter(debugSwitch);
 builder.Logging.AddFile(Path.Combine(AppPaths.LogsDir, "CleanReadConnect-{Date}.log"), LogLevel.Debug);
+// The file log brings a rule of its own, which would otherwise win over the switch.
+builder.Logging.AddFilter<SerilogLoggerProvider>(debugSwitch);
 builder.Logging.AddProvider(memoryLog);
 
 builder.Services.AddSingleton(sp => sp.GetRequiredService<IConfiguration>().GetSection("Config").Get<Config>() ?? new Config());
