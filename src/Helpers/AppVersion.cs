@@ -7,8 +7,6 @@ public static class AppVersion
 {
     // The SDK appends "+commit" to the informational version; the manifest and the updater
     // script compare the bare version.
-    public static string Value { get; } =
-        (typeof(AppVersion).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
-         ?? typeof(AppVersion).Assembly.GetName().Version?.ToString(3)
-         ?? "0.0.0").Split('+')[0];
+    public static string Value { get; } = typeof(AppVersion).Assembly
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion.Split('+')[0];
 }

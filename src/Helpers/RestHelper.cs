@@ -40,15 +40,6 @@ public class RestHelper : IRestHelper
     public async Task<ApiResponseBase> Post<T>(string path, T body, CancellationToken cancellationToken)
     {
         using var response = await _http.PostAsJsonAsync(_config.ServerUrl + path, body, cancellationToken);
-        try
-        {
-            return await response.Content.ReadFromJsonAsync<ApiResponseBase>(cancellationToken)
-                ?? new ApiResponseBase { Message = $"Server answered HTTP {(int)response.StatusCode} with no content" };
-        }
-        catch (System.Text.Json.JsonException)
-        {
-            // An error page from the server or a proxy in between is no answer to pass on.
-            return new ApiResponseBase { Message = $"Server answered HTTP {(int)response.StatusCode}" };
-        }
+        return await response.Content.ReadFromJsonAsync<ApiResponseBase>(cancellationToken) ?? new ApiResponseBase();
     }
 }
