@@ -18,7 +18,7 @@ namespace TalviVex
             {
                 try
                 {
-                    var ping = new Ping();
+                    using var ping = new Ping();
                     var reply = ping.Send("api.testservice.example", 500);
                     return new ApiResponseBase { Success = reply.Status == IPStatus.Success };
                 }
@@ -36,13 +36,13 @@ namespace TalviVex
 
             app.MapGet("/api/IPApi", () =>
             {
-                return new IPApi { timezone = TimeZoneInfo.Local.StandardName };
+                return new IPApi { timezone = TimeZoneInfo.TryConvertWindowsIdToIanaId(TimeZoneInfo.Local.Id, out var ianaId) ? ianaId : TimeZoneInfo.Local.Id };
             });
 
             // DESCARGA DE ARCHIVO DESDE PERSISTENCE
             app.MapGet("/files/QUATEZO/{**path}", (string path, HttpRequest httpRequest, Config config, IRestHelper restHelper, CancellationToken cancellationToken) =>
             {
-                return restHelper.Download($"{config.DownloadServer}/files/QUATEZO/{path}{httpRequest.QueryString}", path, cancellationToken);
+                return restHelper.Download($"{config.DownloadServer}/files/QUATEZO/{string.Join('/', path.Split('/').Select(Uri.EscapeDataString))}{httpRequest.QueryString}", path, cancellationToken);
             });
 
             // DESCARGA DEL REPOSITORIO DE QUATEZO

@@ -158,7 +158,8 @@ public static class StatusEndpoints
         {
             // The ping has a 2000 ms timeout. A timeout returns a non-Success status rather than
             // throwing, so the status name becomes the detail text.
-            var ping = new Ping().Send(host, 2000);
+            using var pinger = new Ping();
+            var ping = pinger.Send(host, 2000);
             return new CheckResult(ping.Status == IPStatus.Success, ping.Status.ToString());
         }
         catch (Exception ex)

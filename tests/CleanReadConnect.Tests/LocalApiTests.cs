@@ -28,6 +28,8 @@ public class LocalApiTests(ServiceFixture fixture)
     {
         using var service = fixture.Service();
         var answer = await service.CreateClient().GetFromJsonAsync<JsonElement>("/api/IPApi");
-        Assert.Equal(TimeZoneInfo.Local.StandardName, answer.GetProperty("timezone").GetString());
+        var timezone = answer.GetProperty("timezone").GetString()!;
+        Assert.True(TimeZoneInfo.TryConvertIanaIdToWindowsId(timezone, out _));
+        Assert.Equal(TimeZoneInfo.Local.BaseUtcOffset, TimeZoneInfo.FindSystemTimeZoneById(timezone).BaseUtcOffset);
     }
 }
