@@ -6,12 +6,13 @@ using TalviVex.Models.Misc;
 using TalviVex.Models.Programs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace TalviVex
 {
     public static class LocalEndpoints
     {
-        #pragma warning disable EXTEXP0018
         public static void MapLocalEndpoints(this WebApplication app)
         {
             app.MapGet("/api/ping", () =>
@@ -48,7 +49,7 @@ namespace TalviVex
             // DESCARGA DEL REPOSITORIO DE QUATEZO
             app.MapGet("/bucket/{**path}", static (HttpContext context, Config config, IRestHelper restHelper, CancellationToken cancellationToken) =>
             {
-                var rawTarget = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? Microsoft.AspNetCore.Http.Extensions.UriHelper.GetEncodedPathAndQuery(context.Request);
+                var rawTarget = context.Features.Get<IHttpRequestFeature>()?.RawTarget ?? UriHelper.GetEncodedPathAndQuery(context.Request);
 
                 var proxiedPath = rawTarget["/bucket".Length..];
                 var pathSegments = Uri.UnescapeDataString(rawTarget.Split('?')[0]).Split('/', '\\');
@@ -58,17 +59,14 @@ namespace TalviVex
             // ESTABLECE RFID PARA PROGRAMA
             app.MapPost("/api/ProgramGroups/SetRFID", async (Guid programId, string rfid, string userId, IRestHelper restHelper, CancellationToken cancellationToken) =>
             {
-                var response = await restHelper.Post("/api/ProgramGroups/SetRFID", new ProgramRFID { ProgramId = programId, RFID = rfid, UserId = userId }, cancellationToken);
-                return response;
+                return await restHelper.Post("/api/ProgramGroups/SetRFID", new ProgramRFID { ProgramId = programId, RFID = rfid, UserId = userId }, cancellationToken);
             });
 
             // ESTABLECE BARCODE PARA PROGRAMA
             app.MapPost("/api/ProgramGroups/SetBarcode", async (Guid programId, string barcode, string userId, IRestHelper restHelper, CancellationToken cancellationToken) =>
             {
-                var response = await restHelper.Post("/api/ProgramGroups/SetBarcode", new ProgramBarcode { Barcode = barcode, UserId = userId, ProgramId = programId }, cancellationToken);
-                return response;
+                return await restHelper.Post("/api/ProgramGroups/SetBarcode", new ProgramBarcode { Barcode = barcode, UserId = userId, ProgramId = programId }, cancellationToken);
             });
         }
-        #pragma warning restore EXTEXP0018
     }
 }
