@@ -3,7 +3,6 @@ using TalviVex.Models;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
