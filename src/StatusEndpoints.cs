@@ -157,9 +157,9 @@ public static class StatusEndpoints
         {
             // The ping has a 2000 ms timeout. A timeout returns a non-Success status rather than
             // throwing, so the status name becomes the detail text.
-            using var pinger = new Ping();
-            var ping = pinger.Send(host, 2000);
-            return new CheckResult(ping.Status == IPStatus.Success, ping.Status.ToString());
+            using var ping = new Ping();
+            var reply = ping.Send(host, 2000);
+            return new CheckResult(reply.Status == IPStatus.Success, reply.Status.ToString());
         }
         catch (Exception ex)
         {
